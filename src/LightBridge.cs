@@ -1,0 +1,100 @@
+using SOLNOTEC.BaseClass;
+using SOLNOTEC.SDK;
+using SOLNOTEC.SDK.Device;
+using SOLNOTEC.SDK.Platform;
+using Crestron.DeviceDrivers.SDK.EntityModel;
+using System;
+using System.Linq;
+
+internal sealed partial class LightBridge : IDisposable
+{
+    private readonly CPLLCSDKPlatformExtension instance;
+
+    private readonly SOLNOTECRelayAsLight relayLight;
+
+    private readonly CPLLCSDKDeviceLight sdkLight;
+
+    private bool _published;
+
+    private readonly object __lock = new object();
+
+    public LightBridge(CPLLCSDKPlatformExtension instance, SOLNOTECRelayDevice device)
+    {
+        this.instance = instance;
+        relayLight = new SOLNOTECRelayAsLight(device);
+        bool hasUi = instance.Settings.hasUi;
+        sdkLight = new CPLLCSDKDeviceLight(instance, relayLight);
+        instance.Settings.hasUi = hasUi;
+    }
+
+    public bool IsLinked()
+    {
+        return _published;
+    }
+
+    private void SetLinked(bool value)
+    {
+        _published = value;
+    }
+
+    public void SetCallbacks(Action<string> onConsole, Action<string, Exception> onException)
+    {
+        sdkLight.onConsole = onConsole;
+        sdkLight.onException = onException;
+    }
+
+    public void SetLinkState(bool value)
+    {
+        lock (__lock)
+        {
+            if (value == IsLinked())
+            {
+                return;
+            }
+            if (value)
+            {
+                relayLight.sync();
+                sdkLight.Link();
+                SetLinked(value: true);
+                return;
+            }
+            SetLinked(value: false);
+            instance.Properties.Remove(StringLookup.od(1653361072));
+            foreach (string item in instance.Properties.Keys.Where(FilterCache.ManagedPropertyFilter ?? (FilterCache.ManagedPropertyFilter = FilterCache.Shared.mc)).ToList())
+            {
+                instance.Properties.Remove(item);
+            }
+            foreach (string item2 in instance.Actions.Keys.Where(FilterCache.ActionKeyFilter ?? (FilterCache.ActionKeyFilter = FilterCache.Shared.md)).ToList())
+            {
+                instance.Actions.Remove(item2);
+            }
+            ((BaseDriverEntity)instance.Entity).RaiseDefinitionChangedEvent();
+        }
+    }
+
+    public void Refresh()
+    {
+        lock (__lock)
+        {
+            if (IsLinked())
+            {
+                relayLight.sync();
+                sdkLight.Update();
+            }
+        }
+    }
+
+    public void Dispose()
+    {
+        sdkLight.Dispose();
+    }
+
+    private sealed partial class FilterCache
+    {
+        public static Func<string, bool> ManagedPropertyFilter;
+
+        public static Func<string, bool> ActionKeyFilter;
+
+        public static readonly FilterCache Shared = new FilterCache();
+    }
+}

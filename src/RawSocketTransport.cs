@@ -207,7 +207,7 @@ internal sealed class RawSocketTransport : TransportBase, IDisposable
                         string closeText = ((payload.Length > 2) ? Encoding.UTF8.GetString(payload, 2, payload.Length - 2) : string.Empty);
                         reason = string.Format(StringLookup.od(1653366635), closeCode, closeText);
                         _state = StringLookup.od(1653465005);
-                        Close2();
+                        Close();
                         return false;
                     }
                 case 9:
@@ -269,7 +269,7 @@ internal sealed class RawSocketTransport : TransportBase, IDisposable
         }
     }
 
-    public void Close2()
+    public void Close()
     {
         onConsole?.Invoke(StringLookup.od(1653464868) + _state);
         try

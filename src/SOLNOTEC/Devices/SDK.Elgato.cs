@@ -13,8 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Crestron.SimplSharp;
-
 using Newtonsoft.Json.Linq;
 
 using SOLNOTEC.BaseClass;

@@ -10,6 +10,7 @@ using System;
 using System.Text;
 using System.Collections.Generic;
 using System.Globalization;
+using HttpSession = SOLNOTEC.Support.SOLNOTECHttp;
 
 namespace SOLNOTEC.Support {
 public class AwsLambdaClient : IDisposable {

@@ -16,6 +16,7 @@ using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.Net;
 using Newtonsoft.Json;
+using HttpSession = SOLNOTEC.Support.SOLNOTECHttp;
 
 namespace SOLNOTEC.Support {
 /// <summary>

@@ -214,9 +214,8 @@ namespace SOLNOTEC.SDK.Elgato.Platform
 			try
 			{
 
-				// pairDevice receives a factory, and the cast inside it requires dev to be a
-				// SOLNOTECGenericWebXAPIDevice.
-				pairDevice(dev, new Func<IPlatformExtension>(() => new Extension.Extension(this, (SOLNOTECGenericWebXAPIDevice)dev)));
+				// pairDevice receives a factory; onAdd only ever delivers an ElgatoLight.
+				pairDevice(dev, new Func<IPlatformExtension>(() => new Extension.Extension(this, (ElgatoLight)dev)));
 
 			}
 			catch (Exception e)

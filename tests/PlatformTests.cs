@@ -13,6 +13,15 @@ public sealed class PlatformTests
         return "127.0.0.1:" + light.Port;
     }
 
+    /// <summary>A host linked to the light by its address, once the light is paired.</summary>
+    private static TestHost paired(LightStandIn light, TestHost host = null)
+    {
+        host = host ?? new TestHost();
+        Assert.Empty(host.Apply("address", at(light)));
+        TestHost.WaitFor(() => host.Lights.Count == 1);
+        return host;
+    }
+
     [Fact]
     public void ConfigurationOffersItsFieldsAndChecksThem()
     {
@@ -38,10 +47,8 @@ public sealed class PlatformTests
     public void LinkByAddressPairsTheLightOnceWithItsIdentity()
     {
         using (LightStandIn light = LightStandIn.Start(0, "AB12CD34", "Elgato Key Light", string.Empty, false))
-        using (TestHost host = new TestHost())
+        using (TestHost host = paired(light))
         {
-            Assert.Empty(host.Apply("address", at(light)));
-            TestHost.WaitFor(() => host.Lights.Count == 1);
             Assert.Equal(new object[] { "Elgato Key Light-CD34", "Key Light", "AB12CD34", "1.0.3", true, false, 0L, 4695L },
                 new[] { "Name", "Model", "SerialNumber", "FirmwareVersion", "online", "power", "level", "kelvin" }.Select(k => host.Value(k)));
 
@@ -78,10 +85,8 @@ public sealed class PlatformTests
     public void ActionsReachTheColourLightAndItsValues()
     {
         using (LightStandIn light = LightStandIn.Start(0, "SN0003", "Elgato Key Light Mini", "Mini", false))
-        using (TestHost host = new TestHost())
+        using (TestHost host = paired(light))
         {
-            host.Apply("address", at(light));
-            TestHost.WaitFor(() => host.Lights.Count == 1);
             Action<string, object> invoke = (action, value) => host.Lights[0].Invoke(action, value == null ? null : new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(value));
 
             invoke("on", null);
@@ -116,10 +121,8 @@ public sealed class PlatformTests
     public void LevelAndKelvinAreClampedToTheWhiteLight()
     {
         using (LightStandIn light = LightStandIn.Start(0, "SN0004", "Elgato Key Light", "Key", false))
-        using (TestHost host = new TestHost())
+        using (TestHost host = paired(light))
         {
-            host.Apply("address", at(light));
-            TestHost.WaitFor(() => host.Lights.Count == 1);
             Action<string, double> invoke = (action, value) => host.Lights[0].Invoke(action, new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(value));
 
             invoke("level", 1);
@@ -140,11 +143,8 @@ public sealed class PlatformTests
     public void ChangesAtTheLightAndItsLossShowWithinAPoll()
     {
         LightStandIn light = LightStandIn.Start(0, "SN0005", "Elgato Key Light", "Poll", false);
-        using (TestHost host = new TestHost())
+        using (TestHost host = paired(light))
         {
-            host.Apply("address", at(light));
-            TestHost.WaitFor(() => host.Lights.Count == 1);
-
             light.On = true;
             light.Brightness = 80;
             TestHost.WaitFor(() => (long) host.Value("level") == 80, 40);
@@ -190,8 +190,7 @@ public sealed class PlatformTests
             {
                 TestHost host = new TestHost();
                 host.Apply("debug", true);
-                host.Apply("address", at(light));
-                TestHost.WaitFor(() => host.Lights.Count == 1);
+                paired(light, host);
                 Assert.Contains("sendUpdate SN0008", output.ToString());
 
                 host.Apply("debug", false);

@@ -39,6 +39,7 @@ namespace SOLNOTEC.SDK.Platform
         private readonly CPLLCSDKForm form = new CPLLCSDKForm();
         private readonly Dictionary<string, IPlatformExtension> paired = new Dictionary<string, IPlatformExtension>();
         private bool debug;
+        private Task linking = Task.CompletedTask;
 
         protected CPLLCSDKPlatform(DriverControllerCreationArgs args, DriverImplementationResources resources, SOLNOTECBaseDevice device, string referenceAssemblyFile, string referenceAssemblyName)
         {
@@ -106,10 +107,14 @@ namespace SOLNOTEC.SDK.Platform
             onConsole = debug ? SOLNOTEC.Debug.Console.WriteLine : null;
         }
 
+        /// <summary>Links run one at a time in the order applied, so the last applied link is the one kept.</summary>
         protected void linkInBackground(string key, Action link)
         {
-            linkedKey = key;
-            Task.Run(link);
+            lock (paired)
+            {
+                linkedKey = key;
+                linking = linking.ContinueWith(t => link());
+            }
         }
 
         /// <summary>Creates the device's extension once per device ID and tells the host of it.</summary>

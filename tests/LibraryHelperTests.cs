@@ -38,8 +38,11 @@ public sealed class LibraryHelperTests : IDisposable
     public void InterlockListSelectsOneEntryByNameOrPress()
     {
         CPLLCSDKPlatformExtension extension = owner(new SOLNOTECBaseDevice());
+        List<bool> defined = new List<bool>();
+        extension.Entity.DefinitionChanged += () => defined.Add(extension.Entity.GetValues().ContainsKey("Input"));
         CPLLCSDKDeviceListInterlock list = new CPLLCSDKDeviceListInterlock(extension, new SOLNOTECListButtonsDevice() { Name = "TV" }, "Input", 3);
 
+        Assert.Equal(new[] { true }, defined);
         Assert.Equal(string.Empty, list.Current);
         Assert.Equal(new[] { "Input100", "Input101", "Input102" }, extension.Entity.GetCommands());
 

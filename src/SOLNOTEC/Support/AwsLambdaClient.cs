@@ -127,8 +127,8 @@ public class AwsLambdaClient : IDisposable {
                 if (linkedHost!=host) { connection.Link("https://"+host+"/",0,"application/json"); linkedHost=host; }   // keep-alive across calls
                 body=connection.postString(canonicalUri.TrimStart('/'),payload??string.Empty,headers,"application/json");
                 Answered=connection.Answered;Status=connection.Status;Succeeded=connection.Succeeded;NoAnswerReason=connection.NoAnswerReason;
+                return connection.Succeeded?body:null;                             // never hand back a stale body
             }
-            return Succeeded?body:null;                                            // never hand back a stale body
         } catch (Exception e) { onException?.Invoke("AWS SDK: lambda host invoke",e); }
         return null;
     }

@@ -18,6 +18,8 @@ namespace SOLNOTEC.SDK.Device
             this.owner = owner;
             this.device = device;
             _list = newList(item, number);
+            // Told once the list, with whatever newList added beside its buttons, is whole.
+            owner.Entity?.RaiseDefinitionChangedEvent();
         }
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)

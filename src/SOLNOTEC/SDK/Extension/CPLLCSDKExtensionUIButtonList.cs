@@ -20,7 +20,6 @@ namespace SOLNOTEC.SDK.Extension
                 buttons.Add(name);
                 owner.Actions[name] = value => press(name);
             }
-            owner.Entity?.RaiseDefinitionChangedEvent();
         }
 
         protected virtual void press(string name)

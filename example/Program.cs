@@ -3,7 +3,7 @@
  * the configuration given on the command line, lists each paired light with its values as they
  * arrive and change, and invokes a light's actions from commands read on standard input.
  *
- *   dotnet run --project example -- [--address 127.0.0.1:9123[,...]] [--poll 30] [--debug] [--mdns 127.0.0.1]
+ *   dotnet run --project example -- [--address 127.0.0.2[:9123][,...]] [--poll 30] [--debug] [--mdns 127.0.0.1]
  *
  * Commands: list | <n> on | off | toggle | identify | level <0-100> | kelvin <K> | hue <0-360>
  *           | saturation <0-100> | rgb <r> <g> <b> | quit

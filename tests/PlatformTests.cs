@@ -8,16 +8,11 @@ using Xunit;
 /// <summary>Jobs 1-6: the platform as the host drives it, against stand-in lights.</summary>
 public sealed class PlatformTests
 {
-    private static string at(LightStandIn light)
-    {
-        return "127.0.0.1:" + light.Port;
-    }
-
     /// <summary>A host linked to the light by its address, once the light is paired.</summary>
     private static TestHost paired(LightStandIn light, TestHost host = null)
     {
         host = host ?? new TestHost();
-        Assert.Empty(host.Apply("address", at(light)));
+        Assert.Empty(host.Apply("address", light.Address));
         TestHost.WaitFor(() => host.Lights.Count == 1);
         return host;
     }
@@ -46,13 +41,13 @@ public sealed class PlatformTests
     [Fact]
     public void LinkByAddressPairsTheLightOnceWithItsIdentity()
     {
-        using (LightStandIn light = LightStandIn.Start(0, "AB12CD34", "Elgato Key Light", string.Empty, false))
+        using (LightStandIn light = LightStandIn.Start("127.0.0.11", "AB12CD34", "Elgato Key Light", string.Empty, false))
         using (TestHost host = paired(light))
         {
             Assert.Equal(new object[] { "Elgato Key Light-CD34", "Key Light", "AB12CD34", "1.0.3", true, false, 0L, 4695L },
                 new[] { "Name", "Model", "SerialNumber", "FirmwareVersion", "online", "power", "level", "kelvin" }.Select(k => host.Value(k)));
 
-            Assert.Empty(host.Apply("address", at(light)));
+            Assert.Empty(host.Apply("address", light.Address));
             System.Threading.Thread.Sleep(500);
             Assert.Single(host.Lights);
         }
@@ -72,7 +67,7 @@ public sealed class PlatformTests
     [Fact]
     public void LinkByDiscoveryPairsAnAnnouncedLight()
     {
-        using (LightStandIn light = LightStandIn.Start(0, "SN0002", "Elgato Key Light Mini", "Shelf"))
+        using (LightStandIn light = LightStandIn.Start("127.0.0.12", "SN0002", "Elgato Key Light Mini", "Shelf"))
         using (TestHost host = new TestHost())
         {
             host.Apply("address", string.Empty);
@@ -84,7 +79,7 @@ public sealed class PlatformTests
     [Fact]
     public void ActionsReachTheColourLightAndItsValues()
     {
-        using (LightStandIn light = LightStandIn.Start(0, "SN0003", "Elgato Key Light Mini", "Mini", false))
+        using (LightStandIn light = LightStandIn.Start("127.0.0.13", "SN0003", "Elgato Key Light Mini", "Mini", false))
         using (TestHost host = paired(light))
         {
             Action<string, object> invoke = (action, value) => host.Lights[0].Invoke(action, value == null ? null : new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(value));
@@ -120,7 +115,7 @@ public sealed class PlatformTests
     [Fact]
     public void LevelAndKelvinAreClampedToTheWhiteLight()
     {
-        using (LightStandIn light = LightStandIn.Start(0, "SN0004", "Elgato Key Light", "Key", false))
+        using (LightStandIn light = LightStandIn.Start("127.0.0.14", "SN0004", "Elgato Key Light", "Key", false))
         using (TestHost host = paired(light))
         {
             Action<string, double> invoke = (action, value) => host.Lights[0].Invoke(action, new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue(value));
@@ -142,7 +137,7 @@ public sealed class PlatformTests
     [Fact]
     public void ChangesAtTheLightAndItsLossShowWithinAPoll()
     {
-        LightStandIn light = LightStandIn.Start(0, "SN0005", "Elgato Key Light", "Poll", false);
+        LightStandIn light = LightStandIn.Start("127.0.0.15", "SN0005", "Elgato Key Light", "Poll", false);
         using (TestHost host = paired(light))
         {
             light.On = true;
@@ -156,24 +151,24 @@ public sealed class PlatformTests
     [Fact]
     public void AnotherDeviceAtTheAddressMarksTheLightAwayUntilItIsFoundElsewhere()
     {
-        LightStandIn first = LightStandIn.Start(0, "SN0006", "Elgato Key Light", "Moves", false);
-        using (SOLNOTECElgato elgato = new SOLNOTECElgato())
+        LightStandIn first = LightStandIn.Start("127.0.0.16", "SN0006", "Elgato Key Light", "Moves", false);
+        using (SOLNOTECElgato elgato = new SOLNOTECElgato() { discoverySeconds = 1 })
         {
-            elgato.AddLight("127.0.0.1", first.Port);
+            elgato.Link(new[] { first.Address });
             ElgatoLight light = elgato.Lights.Single();
             first.Dispose();
 
-            using (LightStandIn other = LightStandIn.Start(first.Port, "SN0007", "Elgato Key Light", "Other", false))
-            using (LightStandIn moved = LightStandIn.Start(0, "SN0006", "Elgato Key Light", "Moves", false))
+            using (LightStandIn other = LightStandIn.Start(first.Address, "SN0007", "Elgato Key Light", "Other", false))
+            using (LightStandIn moved = LightStandIn.Start("127.0.0.17", "SN0006", "Elgato Key Light", "Moves", false))
             {
-                light.Refresh();
-                Assert.True(light.isAway);
-                Assert.False(light.isAvailable);
+                elgato.Refresh();
+                Assert.Equal((true, false), (light.isAway, light.isAvailable));
 
-                elgato.AddLight("127.0.0.1", moved.Port);
-                light.Refresh();
-                Assert.Equal((false, true, moved.Port), (light.isAway, light.isAvailable, light.Port));
-                Assert.Single(elgato.Lights);
+                // Announced at its new address, it is found there by the next poll's discovery.
+                moved.Announce = true;
+                elgato.Refresh();
+                Assert.Equal((false, true, moved.Address), (light.isAway, light.isAvailable, light.Address));
+                Assert.Equal(new[] { "SN0006", "SN0007" }, elgato.Lights.Select(l => l.ID));
             }
         }
     }
@@ -186,7 +181,7 @@ public sealed class PlatformTests
         try
         {
             Console.SetOut(output);
-            using (LightStandIn light = LightStandIn.Start(0, "SN0008", "Elgato Key Light", "Debug", false))
+            using (LightStandIn light = LightStandIn.Start("127.0.0.18", "SN0008", "Elgato Key Light", "Debug", false))
             {
                 TestHost host = new TestHost();
                 host.Apply("debug", true);

@@ -1,15 +1,16 @@
 /*
  * Stands in for Elgato lights (Key Light, Light Strip, Key Light Mini...): each light answers the
- * HTTP API the driver uses on its own 127.0.0.1 port and answers DNS-SD queries for _elg._tcp.local
- * on the loopback interface only. A product name containing "mini" makes a colour light. Another
- * controller changing a light is simply a PUT to its port.
- * Start: dotnet run --project stubs/ElgatoLight -- "9123:SN0001:Elgato Key Light:Desk" "9124:SN0002:Elgato
- * Key Light Mini:Shelf"; it runs until Ctrl+C or SIGTERM, so it can run in the background.
+ * HTTP API the driver uses on port 9123 of an address of its own in 127.0.0.0/8, as each real light
+ * has its own address, and answers DNS-SD queries for _elg._tcp.local with that address, on the
+ * loopback interface only. A product name containing "mini" makes a colour light. Another
+ * controller changing a light is simply a PUT to its address.
+ * Start: dotnet run --project stubs/ElgatoLight -- "127.0.0.2:SN0001:Elgato Key Light:Desk"
+ * "127.0.0.3:SN0002:Elgato Key Light Mini:Shelf"; it runs until Ctrl+C or SIGTERM, so it can run in
+ * the background.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -30,7 +31,8 @@ namespace ElgatoStandIn
         private static readonly IPAddress group = IPAddress.Parse("224.0.0.251");
         private static readonly DomainName service = new DomainName("_elg._tcp.local");
 
-        public int Port { get; private set; }
+        public const int Port = 9123;
+        public string Address { get; private set; }
         public string Serial { get; private set; }
         public string Product { get; private set; }
         public string Display { get; private set; }
@@ -51,7 +53,7 @@ namespace ElgatoStandIn
         private WebApplication web;
         private UdpClient mdns;
 
-        public static LightStandIn Start(int port, string serial, string product, string display, bool announce = true)
+        public static LightStandIn Start(string address, string serial, string product, string display, bool announce = true)
         {
             // The MAC follows the serial, as a device keeps its MAC when it moves to another address.
             int hash = 0;
@@ -60,18 +62,16 @@ namespace ElgatoStandIn
 
             LightStandIn light = new LightStandIn
             {
-                Port = port, Serial = serial, Product = product, Display = display, Announce = announce,
+                Address = address, Serial = serial, Product = product, Display = display, Announce = announce,
                 Mac = string.Format("3C:6A:9D:{0:X2}:{1:X2}:{2:X2}", (hash >> 16) & 255, (hash >> 8) & 255, hash & 255)
             };
 
             WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
-            builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, port));
+            builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Parse(address), Port));
             light.web = builder.Build();
             light.web.Run(light.handle);
             light.web.StartAsync().GetAwaiter().GetResult();
-            // Port 0 takes a free port; the one bound is kept.
-            light.Port = new Uri(light.web.Urls.First()).Port;
 
             // Bound to the group address with reuse, so other lights and the browser share port 5353,
             // and joined on loopback only.
@@ -146,8 +146,9 @@ namespace ElgatoStandIn
 
         private async Task answer()
         {
-            DomainName instance = DomainName.Join(new DomainName(new[] { Display + " " + Port }), service);
-            DomainName host = new DomainName("light-" + Port + ".local");
+            string tag = Address.Replace('.', '-');
+            DomainName instance = DomainName.Join(new DomainName(new[] { Display + " " + tag }), service);
+            DomainName host = new DomainName("light-" + tag + ".local");
 
             while (true)
             {
@@ -177,7 +178,7 @@ namespace ElgatoStandIn
                     response.Answers.Add(new PTRRecord { Name = service, DomainName = instance });
                     response.AdditionalRecords.Add(new SRVRecord { Name = instance, Port = (ushort) Port, Target = host });
                     response.AdditionalRecords.Add(new TXTRecord { Name = instance, Strings = new List<string> { "id=" + Mac, "md=" + Product } });
-                    response.AdditionalRecords.Add(new ARecord { Name = host, Address = IPAddress.Loopback });
+                    response.AdditionalRecords.Add(new ARecord { Name = host, Address = IPAddress.Parse(Address) });
 
                     byte[] packet = response.ToByteArray();
                     await mdns.SendAsync(packet, packet.Length, r.RemoteEndPoint);
@@ -203,13 +204,13 @@ namespace ElgatoStandIn
         {
             List<LightStandIn> lights = new List<LightStandIn>();
 
-            // Each argument is port:serial:product:display.
+            // Each argument is address:serial:product:display.
             foreach (string arg in args)
             {
                 string[] f = arg.Split(':', 4);
-                LightStandIn light = LightStandIn.Start(int.Parse(f[0]), f[1], f[2], f[3]);
+                LightStandIn light = LightStandIn.Start(f[0], f[1], f[2], f[3]);
                 lights.Add(light);
-                Console.WriteLine("{0} {1} \"{2}\" on 127.0.0.1:{3} mac {4}", light.Product, light.Serial, light.Display, light.Port, light.Mac);
+                Console.WriteLine("{0} {1} \"{2}\" on {3}:{4} mac {5}", light.Product, light.Serial, light.Display, light.Address, LightStandIn.Port, light.Mac);
             }
 
             ManualResetEventSlim done = new ManualResetEventSlim();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using SOLNOTEC.Support;
 using Stubs;
 using Xunit;
@@ -33,6 +34,19 @@ public sealed class CloudClientTests : IDisposable
         return a;
     }
 
+    // How many of 100 calls give null while another thread keeps resetting the client's results
+    // (a keyless getSigned resets them and returns at once).
+    private int nullsWhileReset(Func<string> call)
+    {
+        bool stop = false;
+        Thread resetter = new Thread(() => { while (!Volatile.Read(ref stop)) lambda.getSigned("unused", "/", "lambda", Region, null); });
+        resetter.Start();
+        int nulls = Enumerable.Range(0, 100).Count(i => call() == null);
+        Volatile.Write(ref stop, true);
+        resetter.Join();
+        return nulls;
+    }
+
     [Fact]
     public void InvokeLambdaReturnsTheResultOverOneKeptConnection()
     {
@@ -42,6 +56,8 @@ public sealed class CloudClientTests : IDisposable
             Assert.True(lambda.Succeeded);
             Assert.Equal("{\"a\":1}", lambda.invokeLambda(Region, "echo", "{\"a\":1}", "AKIDTEST", "secret", "session"));
             Assert.Equal(1, server.Connections);
+            // Each invoke's result comes from its own request, whatever another call does meanwhile.
+            Assert.Equal(0, nullsWhileReset(() => lambda.invokeLambda(Region, "sum", "[1,2,3]", "AKIDTEST", "secret")));
         }
     }
 
@@ -75,6 +91,7 @@ public sealed class CloudClientTests : IDisposable
             Assert.False(lambda.Answered);
             Assert.Equal(0, lambda.Status);
             Assert.Equal(1, server.Connections);
+            Assert.Equal(0, nullsWhileReset(() => lambda.getSigned(host, "/items/7", "lambda", Region, new SOLNOTECAwsKeys { AccessKey = "AKIDGET", SecretKey = "s" })));
         }
     }
 

@@ -101,7 +101,7 @@ public class AwsLambdaClient : IDisposable {
                 var body = http.getString(path.TrimStart('/'), 1);
                 Answered = http.Answered; Status = http.Status;
                 Succeeded = http.Succeeded; NoAnswerReason = http.NoAnswerReason;
-                return Succeeded ? body : null;
+                return http.Succeeded ? body : null;
             }
         } catch (Exception e) {
             onException?.Invoke("AWS SDK: getSigned lambda", e);
@@ -115,7 +115,7 @@ public class AwsLambdaClient : IDisposable {
     /// </summary>
     string invokeLambdaHost(string host,string canonicalUri,string service,string region,string payload,string accessKey,string secretKey,string sessionToken="",Dictionary<string,string> extraHeaders=null) {
         onConsole?.Invoke("AWS SDK: invokeLambdaHost " + host + canonicalUri);
-        Answered=false;Status=0;Succeeded=false;NoAnswerReason=string.Empty;
+        lock (sync) { Answered=false;Status=0;Succeeded=false;NoAnswerReason=string.Empty; }   // never between another invoke's copies below
         try {
             var headers=signHeaders("POST",host,canonicalUri,"",payload??string.Empty,service,region,accessKey,secretKey,sessionToken);
             if (extraHeaders!=null) foreach (var kv in extraHeaders) headers[kv.Key]=kv.Value;   // caller overrides the signed defaults
@@ -199,9 +199,9 @@ public class AwsLambdaClient : IDisposable {
 
     public void Dispose() {
         onConsole?.Invoke(StringLookup.od(1653429503));
-        // Releases the keep-alive connection held for invokes.
-        connection?.Dispose();
-        connection=null;
+        // Releases the keep-alive connection held for invokes, once no invoke is using it, and
+        // forgets its host so a later invoke links a new one.
+        lock (sync) { connection?.Dispose(); connection=null; linkedHost=string.Empty; }
     }
 }
 }

@@ -42,7 +42,7 @@ internal static class Program
         DriverImplementationResources resources = new DriverImplementationResources() { RegisterDevice = paired };
         using (Platform platform = new Platform(new DriverControllerCreationArgs(), resources))
         {
-            foreach (var field in platform.gof().Fields)
+            foreach (var field in platform.getForm().Fields)
                 Console.WriteLine("Setting " + field.Key + " (" + field.Label + ") default '" + field.Default + "'" + (field.Max > 0 ? " from " + field.Min + " to " + field.Max : string.Empty));
 
             platform.ErrorsReported += errors => print("Errors", errors);

@@ -50,7 +50,7 @@ internal partial class FeedbackBinding
         onConsole?.Invoke(StringLookup.od(1653390966));
         foreach (FeedbackBinding item in sensors.Where(PredicateCache.AddFilter ?? (PredicateCache.AddFilter = PredicateCache.Shared.lo)))
         {
-            owner.nd.addString(item.ValueKey, item.DisplayName, item.GroupName, string.Empty, false, false);
+            owner.form.addString(item.ValueKey, item.DisplayName, item.GroupName, string.Empty, false, false);
         }
     }
 
@@ -68,7 +68,7 @@ internal partial class FeedbackBinding
             }
             else
             {
-                lastValue = ParseNumber(owner.nd.getString(sensor.ValueKey));
+                lastValue = ParseNumber(owner.form.getString(sensor.ValueKey));
             }
             binding.LastValue = lastValue;
             sensor.ChangeEvent?.Reset();

@@ -62,7 +62,7 @@ internal sealed class RawSocketTransport : TransportBase, IDisposable
             stream.WriteTimeout = timeoutSeconds * 1000;
             if (uri.Scheme == StringLookup.od(1653458104))
             {
-                SslStream sslStream = new SslStream(stream, false, SOLNOTECHttp.epu);
+                SslStream sslStream = new SslStream(stream, false, SOLNOTECHttp.acceptAnyCertificate);
                 SslProtocols sslProtocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
                 if (typeof(object).Assembly.GetName().Name == StringLookup.od(1653444631))
                 {

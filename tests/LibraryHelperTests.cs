@@ -147,7 +147,7 @@ public sealed class LibraryHelperTests : IDisposable
         FeedbackBinding[] sensors = { sensor("heat", true, false), sensor("cold", true, true), sensor("off", false, false) };
 
         FeedbackBinding.AddStrings(extension, sensors, null);
-        Assert.Equal(new[] { "heat", "cold" }, platform.gof().Fields.Select(f => f.Key).Intersect(new[] { "heat", "cold", "off" }));
+        Assert.Equal(new[] { "heat", "cold" }, platform.getForm().Fields.Select(f => f.Key).Intersect(new[] { "heat", "cold", "off" }));
 
         platform.ApplyConfiguration(DataDrivenConfigurationController.ApplyConfigurationAction.Validate, "sensors", new Dictionary<string, DriverEntityValue?>()
         {

@@ -22,19 +22,19 @@ public sealed class PlatformTests
     {
         using (TestHost host = new TestHost())
         {
-            Assert.Equal(new[] { "debug", "address", "pollingSeconds" }, host.Platform.gof().Fields.Select(f => f.Key));
-            Assert.Equal(("30", 30, 3600), host.Platform.gof().Fields.Select(f => (f.Default, f.Min, f.Max)).Last());
+            Assert.Equal(new[] { "debug", "address", "pollingSeconds" }, host.Platform.getForm().Fields.Select(f => f.Key));
+            Assert.Equal(("30", 30, 3600), host.Platform.getForm().Fields.Select(f => (f.Default, f.Min, f.Max)).Last());
 
             Assert.Equal(new[] { "address" }, host.Apply("address", "127.0.0.1:9123, 300.1.2.3").Keys);
             Assert.Null(host.Apply("address", "127.0.0.1", "#default"));
-            Assert.Equal("127.0.0.1:9123, 300.1.2.3", host.Platform.gof().getString("address"));
+            Assert.Equal("127.0.0.1:9123, 300.1.2.3", host.Platform.getForm().getString("address"));
 
             host.Apply("pollingSeconds", 5);
-            Assert.Equal(30, host.Platform.gof().getPollingSeconds(null));
+            Assert.Equal(30, host.Platform.getForm().getPollingSeconds(null));
             host.Apply("pollingSeconds", 7200);
-            Assert.Equal(3600, host.Platform.gof().getPollingSeconds(null));
+            Assert.Equal(3600, host.Platform.getForm().getPollingSeconds(null));
             host.Apply("pollingSeconds", "soon");
-            Assert.Equal(30, host.Platform.gof().getPollingSeconds(null));
+            Assert.Equal(30, host.Platform.getForm().getPollingSeconds(null));
         }
     }
 

@@ -14,7 +14,7 @@ namespace SOLNOTEC.SDK
     {
         bool isTesting { get; }
 
-        CPLLCSDKForm nd { get; }
+        CPLLCSDKForm form { get; }
 
         Dictionary<string, SOLNOTECPropertyBase> Properties { get; }
 

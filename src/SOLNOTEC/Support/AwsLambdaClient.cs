@@ -157,7 +157,7 @@ public class AwsLambdaClient : IDisposable {
         string amzDate,dateStamp;
         GetAmzDates(out amzDate,out dateStamp);
         string scope=BuildCredentialScope(dateStamp,region,service);
-        string payloadHash=SOLNOTECCopy.ToHex(Sha256Hasher.np(body??string.Empty),false,string.Empty);
+        string payloadHash=SOLNOTECCopy.ToHex(Sha256Hasher.hash(body??string.Empty),false,string.Empty);
         bool haveToken=!string.IsNullOrEmpty(sessionToken);
         string signedHeaders=haveToken?"content-type;host;x-amz-date;x-amz-security-token":"content-type;host;x-amz-date";
         string canonicalHeaders="content-type:application/json\nhost:"+host+"\nx-amz-date:"+amzDate+"\n";
@@ -188,13 +188,13 @@ public class AwsLambdaClient : IDisposable {
 
     /// <summary>Derives the SigV4 signing key and signs the string-to-sign built over the canonical request.</summary>
     internal static string DeriveSignature(string secretKey,string amzDate,string dateStamp,string region,string service,string canonicalRequest) {
-        string stringToSign=StringLookup.od(1653429557)+amzDate+"\n"+BuildCredentialScope(dateStamp,region,service)+"\n"+SOLNOTECCopy.ToHex(Sha256Hasher.np(canonicalRequest),false,string.Empty);
+        string stringToSign=StringLookup.od(1653429557)+amzDate+"\n"+BuildCredentialScope(dateStamp,region,service)+"\n"+SOLNOTECCopy.ToHex(Sha256Hasher.hash(canonicalRequest),false,string.Empty);
         // The key is chained from AWS4 plus the secret through the date, region, service and
         // aws4_request, in that fixed order; the final step over the string-to-sign gives the
         // signature in hex.
-        var k=Sha256Hasher.np(Encoding.UTF8.GetBytes("AWS4"+secretKey),dateStamp);
-        k=Sha256Hasher.np(k,region);k=Sha256Hasher.np(k,service);k=Sha256Hasher.np(k,"aws4_request");
-        return SOLNOTECCopy.ToHex(Sha256Hasher.np(k,stringToSign),false,string.Empty);
+        var k=Sha256Hasher.hmac(Encoding.UTF8.GetBytes("AWS4"+secretKey),dateStamp);
+        k=Sha256Hasher.hmac(k,region);k=Sha256Hasher.hmac(k,service);k=Sha256Hasher.hmac(k,"aws4_request");
+        return SOLNOTECCopy.ToHex(Sha256Hasher.hmac(k,stringToSign),false,string.Empty);
     }
 
     public void Dispose() {

@@ -372,7 +372,7 @@ public class SOLNOTECAuth0 : IDisposable {
     /// </summary>
     string jwkThumbprint() {
         // RFC 9449
-        return P256Key.base64Url(Sha256Hasher.np(jwkJson()));
+        return P256Key.base64Url(Sha256Hasher.hash(jwkJson()));
     }
 
     /// <summary>
@@ -515,7 +515,7 @@ public class SOLNOTECAuth0 : IDisposable {
             // The verifier stays in this method and the challenge derived from it is declared
             // S256, so only this attempt can redeem the code it yields.
             string verifier = randomUrlSafe(32);
-            string challenge = P256Key.base64Url(Sha256Hasher.np(Encoding.ASCII.GetBytes(verifier)));
+            string challenge = P256Key.base64Url(Sha256Hasher.hash(Encoding.ASCII.GetBytes(verifier)));
             using (HttpSession http = openConnection()) {
                 List<string> authorizeValues = new List<string>(){
                     "response_type", "code", "client_id", appClientId, "redirect_uri", callbackUri, "audience", apiAudience, "scope", requestedScope, "state", randomUrlSafe(32), "code_challenge", challenge, "code_challenge_method", "S256"

@@ -55,12 +55,12 @@ namespace SOLNOTEC.SDK.Platform
             get { return debug; }
         }
 
-        public CPLLCSDKForm gof()
+        public CPLLCSDKForm getForm()
         {
             return form;
         }
 
-        public Dictionary<string, IPlatformExtension> gog()
+        public Dictionary<string, IPlatformExtension> getDevices()
         {
             lock (paired) return paired.ToDictionary(p => p.Key, p => p.Value);
         }
@@ -168,7 +168,7 @@ namespace SOLNOTEC.SDK.Platform
 
         public virtual void Dispose()
         {
-            foreach (IPlatformExtension extension in gog().Values)
+            foreach (IPlatformExtension extension in getDevices().Values)
                 extension.Dispose();
         }
     }

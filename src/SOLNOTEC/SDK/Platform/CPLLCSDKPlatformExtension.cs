@@ -37,9 +37,9 @@ namespace SOLNOTEC.SDK.Platform
             get { return platform.isDebug; }
         }
 
-        public CPLLCSDKForm nd
+        public CPLLCSDKForm form
         {
-            get { return platform.gof(); }
+            get { return platform.getForm(); }
         }
 
         public Dictionary<string, SOLNOTECPropertyBase> Properties { get; } = new Dictionary<string, SOLNOTECPropertyBase>();

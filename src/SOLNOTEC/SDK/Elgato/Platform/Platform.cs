@@ -86,9 +86,9 @@ namespace SOLNOTEC.SDK.Elgato.Platform
 
 			// Set the configuration for the device discovery
 
-			gof().addString(linkKey, connectionType.ipAddrList.ToString(), "IP Address if Elgato Plugin", string.Empty, false, false);
-			gof().errorsOn(ReferenceTag.HostAddress, linkKey);
-			gof().addPollingSeconds(30, 30, 3600, pollTimeKey, null);
+			getForm().addString(linkKey, connectionType.ipAddrList.ToString(), "IP Address if Elgato Plugin", string.Empty, false, false);
+			getForm().errorsOn(ReferenceTag.HostAddress, linkKey);
+			getForm().addPollingSeconds(30, 30, 3600, pollTimeKey, null);
 
 			endPlatform();
 
@@ -141,23 +141,23 @@ namespace SOLNOTEC.SDK.Elgato.Platform
 
 				// Start the link in the background.
 
-				if (isLinkStep(action, stepId) && gog().Count == 0)
+				if (isLinkStep(action, stepId) && getDevices().Count == 0)
 				{
 
 					// Set these again because they are about to change.
 
-					var linkAddress = gof().getString(linkKey).Trim();
+					var linkAddress = getForm().getString(linkKey).Trim();
 
-					// A link is only attempted when gog() is empty and every address passes the
+					// A link is only attempted when getDevices() is empty and every address passes the
 					// check.
-					if (gof().checkAddresses(linkKey, gog(), true))
+					if (getForm().checkAddresses(linkKey, getDevices(), true))
 					{
 
 						// The host address contains a valid IP address or address:port combination
 
-						var ipAddresses = gof().getAddresses(linkKey);
+						var ipAddresses = getForm().getAddresses(linkKey);
 
-						var platformPollTime = gof().getPollingSeconds(null);
+						var platformPollTime = getForm().getPollingSeconds(null);
 
 						var linkValueKey = $"{linkAddress}:{platformPollTime}";
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
-internal partial class FeedbackBinding
+internal class FeedbackBinding
 {
     public string ValueKey;
 
@@ -48,7 +48,7 @@ internal partial class FeedbackBinding
     public static void AddStrings(ICPLLCOwner owner, IEnumerable<FeedbackBinding> sensors, Action<string> onConsole)
     {
         onConsole?.Invoke(StringLookup.od(1653390966));
-        foreach (FeedbackBinding item in sensors.Where(PredicateCache.AddFilter ?? (PredicateCache.AddFilter = PredicateCache.Shared.lo)))
+        foreach (FeedbackBinding item in sensors.Where(sensor => sensor.IsEnabled()))
         {
             owner.form.addString(item.ValueKey, item.DisplayName, item.GroupName, string.Empty, false, false);
         }
@@ -59,18 +59,14 @@ internal partial class FeedbackBinding
         onConsole?.Invoke(StringLookup.od(1653390888));
         foreach (FeedbackBinding sensor in sensors)
         {
-            FeedbackBinding binding = sensor;
-            double? lastValue;
             if (!sensor.CanRead())
             {
-                double? num = null;
-                lastValue = num;
+                sensor.LastValue = null;
             }
             else
             {
-                lastValue = ParseNumber(owner.form.getString(sensor.ValueKey));
+                sensor.LastValue = ParseNumber(owner.form.getString(sensor.ValueKey));
             }
-            binding.LastValue = lastValue;
             sensor.ChangeEvent?.Reset();
         }
     }
@@ -89,7 +85,7 @@ internal partial class FeedbackBinding
     public static void CreateEvents(IEnumerable<FeedbackBinding> sensors, Func<string, string, string, string, SOLNOTECChangeEvent> changeEventInitializer, Action<string> onConsole)
     {
         onConsole?.Invoke(StringLookup.od(1653387764));
-        foreach (FeedbackBinding item in sensors.Where(PredicateCache.CreateFilter ?? (PredicateCache.CreateFilter = PredicateCache.Shared.lp)))
+        foreach (FeedbackBinding item in sensors.Where(sensor => sensor.IsEnabled()))
         {
             item.ChangeEvent = changeEventInitializer(item.EventName, item.EventLabel, item.ChangeEventName, item.ChangeEventLabel);
         }
@@ -98,21 +94,10 @@ internal partial class FeedbackBinding
     public static void UpdateEvents(IEnumerable<FeedbackBinding> sensors, Action<string> onConsole)
     {
         onConsole?.Invoke(StringLookup.od(1653387690));
-        foreach (FeedbackBinding item in sensors.Where(PredicateCache.UpdateFilter ?? (PredicateCache.UpdateFilter = PredicateCache.Shared.lq)))
+        foreach (FeedbackBinding item in sensors.Where(sensor => sensor.LastValue.HasValue && sensor.CanRead()))
         {
-            double num = item.ReadValue();
-            item.ChangeEvent?.Update(item.Inverted ? (num < item.LastValue.Value) : (num > item.LastValue.Value));
+            double reading = item.ReadValue();
+            item.ChangeEvent?.Update(item.Inverted ? (reading < item.LastValue.Value) : (reading > item.LastValue.Value));
         }
-    }
-
-    private sealed partial class PredicateCache
-    {
-        public static Func<FeedbackBinding, bool> AddFilter;
-
-        public static Func<FeedbackBinding, bool> CreateFilter;
-
-        public static Func<FeedbackBinding, bool> UpdateFilter;
-
-        public static readonly PredicateCache Shared = new PredicateCache();
     }
 }

@@ -6,7 +6,7 @@ using Crestron.DeviceDrivers.SDK.EntityModel;
 using System;
 using System.Linq;
 
-internal sealed partial class LightBridge : IDisposable
+internal sealed class LightBridge : IDisposable
 {
     private readonly CPLLCSDKPlatformExtension instance;
 
@@ -60,13 +60,13 @@ internal sealed partial class LightBridge : IDisposable
             }
             SetLinked(value: false);
             instance.Properties.Remove(StringLookup.od(1653361072));
-            foreach (string item in instance.Properties.Keys.Where(FilterCache.ManagedPropertyFilter ?? (FilterCache.ManagedPropertyFilter = FilterCache.Shared.mc)).ToList())
+            foreach (string property in instance.Properties.Keys.Where(CPLLCSDKDeviceLight.PropertyKeys.Contains).ToList())
             {
-                instance.Properties.Remove(item);
+                instance.Properties.Remove(property);
             }
-            foreach (string item2 in instance.Actions.Keys.Where(FilterCache.ActionKeyFilter ?? (FilterCache.ActionKeyFilter = FilterCache.Shared.md)).ToList())
+            foreach (string action in instance.Actions.Keys.Where(CPLLCSDKDeviceLight.ActionKeys.Contains).ToList())
             {
-                instance.Actions.Remove(item2);
+                instance.Actions.Remove(action);
             }
             ((BaseDriverEntity)instance.Entity).RaiseDefinitionChangedEvent();
         }
@@ -87,14 +87,5 @@ internal sealed partial class LightBridge : IDisposable
     public void Dispose()
     {
         sdkLight.Dispose();
-    }
-
-    private sealed partial class FilterCache
-    {
-        public static Func<string, bool> ManagedPropertyFilter;
-
-        public static Func<string, bool> ActionKeyFilter;
-
-        public static readonly FilterCache Shared = new FilterCache();
     }
 }

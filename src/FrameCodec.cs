@@ -17,7 +17,7 @@ internal static class FrameCodec
         int headerSize = ((length < 126) ? 2 : ((length <= 65535) ? 4 : 10));
         int maskBit = ((mask != null) ? 128 : 0);
         byte[] frame = new byte[headerSize + ((mask != null) ? 4 : 0) + length];
-        frame[0] = (byte)(0x80u | (uint)opcode);
+        frame[0] = (byte)(0x80 | opcode);
         if (length < 126)
         {
             frame[1] = (byte)(maskBit | length);

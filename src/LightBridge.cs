@@ -2,7 +2,6 @@ using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK;
 using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.Platform;
-using Crestron.DeviceDrivers.SDK.EntityModel;
 using System;
 using System.Linq;
 
@@ -14,9 +13,9 @@ internal sealed class LightBridge : IDisposable
 
     private readonly CPLLCSDKDeviceLight sdkLight;
 
-    private bool _published;
+    private bool _linked;
 
-    private readonly object __lock = new object();
+    private readonly object _lock = new object();
 
     public LightBridge(CPLLCSDKPlatformExtension instance, SOLNOTECRelayDevice device)
     {
@@ -29,12 +28,12 @@ internal sealed class LightBridge : IDisposable
 
     public bool IsLinked()
     {
-        return _published;
+        return _linked;
     }
 
     private void SetLinked(bool value)
     {
-        _published = value;
+        _linked = value;
     }
 
     public void SetCallbacks(Action<string> onConsole, Action<string, Exception> onException)
@@ -45,7 +44,7 @@ internal sealed class LightBridge : IDisposable
 
     public void SetLinkState(bool value)
     {
-        lock (__lock)
+        lock (_lock)
         {
             if (value == IsLinked())
             {
@@ -68,13 +67,13 @@ internal sealed class LightBridge : IDisposable
             {
                 instance.Actions.Remove(action);
             }
-            ((BaseDriverEntity)instance.Entity).RaiseDefinitionChangedEvent();
+            instance.Entity.RaiseDefinitionChangedEvent();
         }
     }
 
     public void Refresh()
     {
-        lock (__lock)
+        lock (_lock)
         {
             if (IsLinked())
             {

@@ -14,12 +14,12 @@ using System.Threading;
 internal sealed class RawSocketTransport : TransportBase, IDisposable
 {
     private readonly Func<Action<string>> _cb;
-    private readonly object _lock_ = new object();
+    private readonly object writeLock = new object();
     private readonly RandomNumberGenerator csprng = RandomNumberGenerator.Create();
     private TcpClient _tcp;
     private Stream _stream;
     private volatile string _state = StringLookup.od(1653344497);
-    private long __lastActivity = MonotonicClock.GetElapsedMilliseconds();
+    private long _lastActivity = MonotonicClock.GetElapsedMilliseconds();
 
     public RawSocketTransport(Func<Action<string>> cb)
     {
@@ -32,7 +32,7 @@ internal sealed class RawSocketTransport : TransportBase, IDisposable
 
     public string state => _state;
 
-    public long lastActivity => Interlocked.Read(ref __lastActivity);
+    public long lastActivity => Interlocked.Read(ref _lastActivity);
 
     public void SendPing(int timeoutSeconds)
     {
@@ -66,7 +66,7 @@ internal sealed class RawSocketTransport : TransportBase, IDisposable
                 SslProtocols sslProtocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
                 if (typeof(object).Assembly.GetName().Name == StringLookup.od(1653444631))
                 {
-                    sslProtocols |= (SslProtocols)12288;
+                    sslProtocols |= SslProtocols.Tls13;
                 }
                 sslStream.AuthenticateAsClient(uri.Host, null, sslProtocols, false);
                 stream = sslStream;
@@ -175,7 +175,7 @@ internal sealed class RawSocketTransport : TransportBase, IDisposable
         {
             cancellationToken.ThrowIfCancellationRequested();
             byte[] header = ReadExactly(2);
-            Interlocked.Exchange(ref __lastActivity, MonotonicClock.GetElapsedMilliseconds());
+            Interlocked.Exchange(ref _lastActivity, MonotonicClock.GetElapsedMilliseconds());
             int extendedLength = FrameCodec.GetExtendedLengthSize(header[1]);
             if (extendedLength > 0)
             {
@@ -250,7 +250,7 @@ internal sealed class RawSocketTransport : TransportBase, IDisposable
         byte[] mask = new byte[4];
         csprng.GetBytes(mask);
         byte[] bytes = FrameCodec.EncodeFrame(op, payload, mask);
-        lock (_lock_)
+        lock (writeLock)
         {
             try
             {

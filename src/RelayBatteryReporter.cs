@@ -125,11 +125,7 @@ internal sealed class RelayBatteryReporter
             SetProperty(StringLookup.od(1653370993), lowBatteryWarning);
             if (raiseEvent)
             {
-                SOLNOTECChangeEvent lowBatteryEvent = LowBatteryEvent;
-                if (lowBatteryEvent != null)
-                {
-                    lowBatteryEvent.Update(lowBatteryWarning);
-                }
+                LowBatteryEvent?.Update(lowBatteryWarning);
             }
         }
         catch (Exception exception)
@@ -143,10 +139,10 @@ internal sealed class RelayBatteryReporter
         GetConsole()?.Invoke(string.Format(StringLookup.od(1653371729), new object[] { StringLookup.od(1653371134), device?.Name, propertyName, value }));
         if (owner.Properties.ContainsKey(propertyName))
         {
-            SOLNOTECProperty<T> solnoTecProperty = (SOLNOTECProperty<T>)(object)owner.Properties[propertyName];
-            if (!EqualityComparer<T>.Default.Equals(solnoTecProperty.Value, value))
+            SOLNOTECProperty<T> property = (SOLNOTECProperty<T>)owner.Properties[propertyName];
+            if (!EqualityComparer<T>.Default.Equals(property.Value, value))
             {
-                solnoTecProperty.Value = value;
+                property.Value = value;
             }
         }
     }

@@ -13,7 +13,7 @@ internal sealed class WebSocketTransport : TransportBase, IDisposable
 
     private readonly byte[] rx = new byte[8192];
 
-    private long __lastActivity = MonotonicClock.GetElapsedMilliseconds();
+    private long _lastActivity = MonotonicClock.GetElapsedMilliseconds();
 
     public WebSocketTransport(Func<Action<string>> cb)
     {
@@ -26,7 +26,7 @@ internal sealed class WebSocketTransport : TransportBase, IDisposable
 
     public string state => ws.State.ToString();
 
-    public long lastActivity => Interlocked.Read(ref __lastActivity);
+    public long lastActivity => Interlocked.Read(ref _lastActivity);
 
     public void SendPing(int timeoutSeconds)
     {
@@ -74,19 +74,19 @@ internal sealed class WebSocketTransport : TransportBase, IDisposable
     {
         onConsole?.Invoke(StringLookup.od(1653463886));
         reason = null;
-        WebSocketReceiveResult webSocketReceiveResult;
+        WebSocketReceiveResult result;
         do
         {
-            webSocketReceiveResult = ws.ReceiveAsync(new ArraySegment<byte>(rx), cancellationToken).GetAwaiter().GetResult();
-            Interlocked.Exchange(ref __lastActivity, MonotonicClock.GetElapsedMilliseconds());
-            if (webSocketReceiveResult.MessageType == WebSocketMessageType.Close)
+            result = ws.ReceiveAsync(new ArraySegment<byte>(rx), cancellationToken).GetAwaiter().GetResult();
+            Interlocked.Exchange(ref _lastActivity, MonotonicClock.GetElapsedMilliseconds());
+            if (result.MessageType == WebSocketMessageType.Close)
             {
-                reason = string.Format(StringLookup.od(1653366635), webSocketReceiveResult.CloseStatus, webSocketReceiveResult.CloseStatusDescription);
+                reason = string.Format(StringLookup.od(1653366635), result.CloseStatus, result.CloseStatusDescription);
                 return false;
             }
-            m.Write(rx, 0, webSocketReceiveResult.Count);
+            m.Write(rx, 0, result.Count);
         }
-        while (!webSocketReceiveResult.EndOfMessage);
+        while (!result.EndOfMessage);
         return true;
     }
 

@@ -1015,7 +1015,7 @@ namespace SOLNOTEC.Devices
                 onConsole?.Invoke("rawMiredtoK " + kelvin);
 
                 // Only clamps a kelvin value into the cct range; no unit conversion happens here.
-                return (int) Math.Max(cct.min, Math.Min(cct.max, (double) kelvin));
+                return Math.Max(cct.min, Math.Min(cct.max, kelvin));
             }
 
             public override void setOn()

@@ -6,7 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Platform;
 
@@ -73,7 +72,7 @@ namespace SOLNOTEC.SDK.Device
                 }
             }
 
-            ((BaseDriverEntity) extension.Entity).RaiseDefinitionChangedEvent();
+            extension.Entity.RaiseDefinitionChangedEvent();
         }
 
         public void Update()

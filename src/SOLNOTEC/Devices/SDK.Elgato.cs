@@ -447,12 +447,12 @@ namespace SOLNOTEC.Devices
             /// </summary>
             public const int levelMin = 3;
 
-            private SOLNOTECElgato _Owner;
-            private int _Port;
-            private string _ProductName = string.Empty;
-            private string _DisplayName = string.Empty;
-            private int _BoardType;
-            private bool _isRead;
+            public SOLNOTECElgato Owner { get; private set; }
+            public int Port { get; private set; }
+            public string ProductName { get; private set; } = string.Empty;
+            public string DisplayName { get; private set; } = string.Empty;
+            public int BoardType { get; private set; }
+            public bool isRead { get; private set; }
 
             private SOLNOTECHttp http;
 
@@ -479,9 +479,9 @@ namespace SOLNOTEC.Devices
 
             internal ElgatoLight(SOLNOTECElgato owner, string address, int port)
             {
-                Owner_SetBackingField(owner);
+                Owner = owner;
                 Address = address;
-                Port_SetBackingField(port);
+                Port = port;
 
                 Name = "Elgato " + address;
                 Manufacturer = "Corsair";
@@ -509,66 +509,6 @@ namespace SOLNOTEC.Devices
 
                 // The client is created at once, so FetchInfo can run right after construction.
                 networkSetup();
-            }
-
-            public SOLNOTECElgato Owner
-            {
-                get { return _Owner; }
-            }
-
-            private void Owner_SetBackingField(SOLNOTECElgato value)
-            {
-                _Owner = value;
-            }
-
-            public int Port
-            {
-                get { return _Port; }
-            }
-
-            private void Port_SetBackingField(int value)
-            {
-                _Port = value;
-            }
-
-            public string ProductName
-            {
-                get { return _ProductName; }
-            }
-
-            private void ProductName_SetBackingField(string value)
-            {
-                _ProductName = value;
-            }
-
-            public string DisplayName
-            {
-                get { return _DisplayName; }
-            }
-
-            private void DisplayName_SetBackingField(string value)
-            {
-                _DisplayName = value;
-            }
-
-            public int BoardType
-            {
-                get { return _BoardType; }
-            }
-
-            private void BoardType_SetBackingField(int value)
-            {
-                _BoardType = value;
-            }
-
-            public bool isRead
-            {
-                get { return _isRead; }
-            }
-
-            private void isRead_SetBackingField(bool value)
-            {
-                _isRead = value;
             }
 
             public bool isAway
@@ -648,7 +588,7 @@ namespace SOLNOTEC.Devices
                 bool changed = address != Address || port != Port;
 
                 Address = address;
-                Port_SetBackingField(port);
+                Port = port;
 
                 // Clearing the flag here brings a light back into polling after AddLight found it
                 // at a new address.
@@ -759,13 +699,13 @@ namespace SOLNOTEC.Devices
                         if (macAddress != string.Empty)
                             MAC = macAddress;
 
-                        ProductName_SetBackingField((accessoryInfoObj.Value<string>("productName") ?? string.Empty).Trim());
+                        ProductName = (accessoryInfoObj.Value<string>("productName") ?? string.Empty).Trim();
 
-                        DisplayName_SetBackingField((accessoryInfoObj.Value<string>("displayName") ?? string.Empty).Trim());
+                        DisplayName = (accessoryInfoObj.Value<string>("displayName") ?? string.Empty).Trim();
 
                         // A missing hardwareBoardType reads as 0.
                         long? boardType = (long?) accessoryInfoObj["hardwareBoardType"];
-                        BoardType_SetBackingField((int) (boardType ?? 0L));
+                        BoardType = (int) (boardType ?? 0L);
 
                         FirmwareVersion = accessoryInfoObj.Value<string>("firmwareVersion") ?? FirmwareVersion;
 
@@ -834,7 +774,7 @@ namespace SOLNOTEC.Devices
                         {
                             JObject lightStatusObj = JObject.Parse(lightStatus);
                             if (buildLightState(lightStatusObj))
-                                isRead_SetBackingField(true);
+                                isRead = true;
                         }
                     }
 

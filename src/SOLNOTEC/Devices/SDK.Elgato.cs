@@ -458,7 +458,7 @@ namespace SOLNOTEC.Devices
 
             /// <summary>
             /// Set when another identity answers at this address or another light claimed this ID.
-            /// Refresh, parse and identify skip away lights until Relocate clears the flag.
+            /// Refresh, postState and identify skip away lights until Relocate clears the flag.
             /// </summary>
             private volatile bool _isAway;
             private volatile bool stopping;
@@ -664,7 +664,7 @@ namespace SOLNOTEC.Devices
 
                 try
                 {
-                    string payload;
+                    string identity;
 
                     lock (networkLock)
                     {
@@ -679,22 +679,22 @@ namespace SOLNOTEC.Devices
 
                         // The serial number becomes the ID. The MAC is used instead when the
                         // serial is blank, and with neither the light cannot be identified.
-                        payload = (accessoryInfoObj.Value<string>("serialNumber") ?? string.Empty).Trim();
+                        identity = (accessoryInfoObj.Value<string>("serialNumber") ?? string.Empty).Trim();
 
-                        if (payload == string.Empty)
-                            payload = macAddress;
+                        if (identity == string.Empty)
+                            identity = macAddress;
 
-                        if (payload == string.Empty)
+                        if (identity == string.Empty)
                             return 0;
 
                         // A light keeps its first identity; a different device at this address
                         // yields -1 and no fields change.
-                        if (SerialNumber != string.Empty && payload != SerialNumber)
+                        if (SerialNumber != string.Empty && identity != SerialNumber)
                             return -1;
 
-                        SerialNumber = payload;
+                        SerialNumber = identity;
 
-                        ID = payload;
+                        ID = identity;
 
                         if (macAddress != string.Empty)
                             MAC = macAddress;
@@ -717,7 +717,7 @@ namespace SOLNOTEC.Devices
 
                         // With ID 'AB12CD34', no display name and product 'Light X', the name
                         // becomes 'Light X-CD34'. IDs shorter than four characters are used whole.
-                        string shortID = payload.Length >= 4 ? payload.Substring(payload.Length - 4) : payload;
+                        string shortID = identity.Length >= 4 ? identity.Substring(identity.Length - 4) : identity;
 
                         Name = DisplayName == string.Empty || DisplayName == productName ? productName + "-" + shortID : DisplayName;
 
@@ -790,7 +790,7 @@ namespace SOLNOTEC.Devices
             /// Sends a partial state, applies the reply, then publishes whatever the local values
             /// now are.
             /// </summary>
-            private void parse(JObject t)
+            private void postState(JObject t)
             {
                 onConsole?.Invoke("postState " + Address + " " + t.ToString(Newtonsoft.Json.Formatting.None));
 
@@ -913,7 +913,7 @@ namespace SOLNOTEC.Devices
                     S = Math.Max(0, Math.Min(100, saturation ?? 100)) / 100.0;
                 }
                 else if (temperature != null && temperature > 0)
-                    T = rawMiredtoK(miredRawToK(temperature.Value));
+                    T = clampKelvin(miredRawToK(temperature.Value));
 
                 return true;
             }
@@ -950,7 +950,7 @@ namespace SOLNOTEC.Devices
                 return Math.Max(miredMinColor, Math.Min(miredMaxColor, mired));
             }
 
-            private int rawMiredtoK(int kelvin)
+            private int clampKelvin(int kelvin)
             {
                 onConsole?.Invoke("rawMiredtoK " + kelvin);
 
@@ -970,7 +970,7 @@ namespace SOLNOTEC.Devices
                 JObject doc = new JObject();
                 doc.Add("on", 1);
 
-                parse(doc);
+                postState(doc);
             }
 
             public override void setOff()
@@ -983,7 +983,7 @@ namespace SOLNOTEC.Devices
                 JObject doc = new JObject();
                 doc.Add("on", 0);
 
-                parse(doc);
+                postState(doc);
             }
 
             public void setToggle()
@@ -1008,7 +1008,7 @@ namespace SOLNOTEC.Devices
                     return;
                 }
 
-                parse(eventBrightness(new JObject()));
+                postState(eventBrightness(new JObject()));
             }
 
             public override void setH()
@@ -1092,7 +1092,7 @@ namespace SOLNOTEC.Devices
                 // T 2907.
                 int raw = miredKtoRaw(T);
 
-                T = rawMiredtoK(miredRawToK(raw));
+                T = clampKelvin(miredRawToK(raw));
 
                 JObject doc = new JObject();
                 doc.Add("temperature", raw);
@@ -1111,7 +1111,7 @@ namespace SOLNOTEC.Devices
 
                 I = isOn ? cacheI : 0;
 
-                parse(t);
+                postState(t);
             }
 
             private void eventComplete()
@@ -1120,7 +1120,7 @@ namespace SOLNOTEC.Devices
 
                 // Same rule as eventBegin, but nothing is sent when the level is 0.
                 if (I > 0)
-                    parse(eventBrightness(new JObject()));
+                    postState(eventBrightness(new JObject()));
                 else
                     I = isOn ? cacheI : 0;
             }

@@ -24,14 +24,13 @@ public class AwsLambdaClient : IDisposable {
     Action<string> consoleHandler;
     public Action<string,Exception> onException;
 
-    bool answered;
     /// <summary>
     /// Outcome of the last call, reset to no answer at the start of each.
     /// </summary>
-    public bool Answered { get { return answered; } private set { answered = value; } } int status;
-    public int Status { get { return status; } private set { status = value; } } bool succeeded;
-    public bool Succeeded { get { return succeeded; } private set { succeeded = value; } } string noAnswerReason = string.Empty;
-    public string NoAnswerReason { get { return noAnswerReason; } private set { noAnswerReason = value; } }
+    public bool Answered { get; private set; }
+    public int Status { get; private set; }
+    public bool Succeeded { get; private set; }
+    public string NoAnswerReason { get; private set; } = string.Empty;
     /// <summary>SDK trace → the device runtime.</summary>
     public Action<string> onConsole {
         get { return consoleHandler; }

@@ -120,7 +120,7 @@ namespace SOLNOTEC.SDK.Elgato.Platform
 		protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue?> values)
 		{
 
-			onConsole?.Invoke($"{ExtendFunctionWithClass("Platform")}:{action.ToString()}:stepId={stepId}");
+			onConsole?.Invoke($"{ExtendFunctionWithClass("Platform")}:{action}:stepId={stepId}");
 
 			try
 			{
@@ -215,7 +215,7 @@ namespace SOLNOTEC.SDK.Elgato.Platform
 			{
 
 				// pairDevice receives a factory; onAdd only ever delivers an ElgatoLight.
-				pairDevice(dev, new Func<IPlatformExtension>(() => new Extension.Extension(this, (ElgatoLight)dev)));
+				pairDevice(dev, () => new Extension.Extension(this, (ElgatoLight)dev));
 
 			}
 			catch (Exception e)

@@ -8,7 +8,7 @@ using SOLNOTEC.Support;
 using Stubs;
 using Xunit;
 
-/// <summary>Jobs 13-16: the Lambda and Auth0 clients against their stand-ins.</summary>
+/// <summary>The Lambda and Auth0 clients against their stand-ins.</summary>
 public sealed class CloudClientTests : IDisposable
 {
     private const string Region = "test-local-1";
@@ -223,7 +223,7 @@ public sealed class CloudClientTests : IDisposable
         a.Link("user@test", "pw");
 
         Assert.Equal(string.Empty, a.access());
-        // The identifier form goes out with a hidden content type (design §0): the tenant answers
+        // The identifier form goes out with a hidden content type: the tenant answers
         // 415 on the identifier page, which the client takes for an unknown login.
         Assert.Contains(trace, t => t.Contains("/u/login/identifier") && t.EndsWith("answered 415"));
         Assert.Contains("unknown login", Assert.Single(errors));

@@ -11,7 +11,7 @@ using SOLNOTEC.SDK.Elgato.Platform;
 using SOLNOTEC.SDK.Platform;
 using Xunit;
 
-/// <summary>Jobs 7-10: the helpers another driver of this library calls, on an extension of the platform.</summary>
+/// <summary>The helpers another driver of this library calls, on an extension of the platform.</summary>
 public sealed class LibraryHelperTests : IDisposable
 {
     private readonly Platform platform = new Platform(new DriverControllerCreationArgs(), new DriverImplementationResources());

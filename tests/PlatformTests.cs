@@ -5,7 +5,7 @@ using ElgatoStandIn;
 using SOLNOTEC.Devices;
 using Xunit;
 
-/// <summary>Jobs 1-6: the platform as the host drives it, against stand-in lights.</summary>
+/// <summary>The platform as the host drives it, against stand-in lights.</summary>
 public sealed class PlatformTests
 {
     /// <summary>A host linked to the light by its address, once the light is paired.</summary>

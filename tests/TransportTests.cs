@@ -83,7 +83,7 @@ public sealed class EchoServer : IDisposable
     }
 }
 
-/// <summary>Jobs 11-12: both WebSocket transports and the frame codec, against a real server.</summary>
+/// <summary>Both WebSocket transports and the frame codec, against a real server.</summary>
 public sealed class TransportTests : IClassFixture<EchoServer>
 {
     private readonly EchoServer server;
@@ -156,7 +156,7 @@ public sealed class TransportTests : IClassFixture<EchoServer>
         {
             t.SendText(Encoding.UTF8.GetBytes("close"), 5, default);
             Assert.False(t.Receive(new MemoryStream(), default, out string reason));
-            // The reason's format is a hidden string: only its digits come back (design §0).
+            // The reason's format is a hidden string: only its digits come back.
             Assert.Equal("1653366635", reason);
             t.Close();
             Assert.False(t.isOpen);

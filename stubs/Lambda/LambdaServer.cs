@@ -3,8 +3,8 @@
  * calls it: a synchronous invoke at POST /2015-03-31/functions/{name}/invocations and a signed GET
  * of any other path. It serves HTTPS on 127.0.0.1 with a self-signed certificate made at start.
  * It checks only the shape of the SigV4 headers (credential scope, signed header list, date, token).
- * The signature itself cannot be verified: the client's string-to-sign begins with a hidden line
- * (design §0), so the expected value cannot be recomputed here.
+ * The signature itself cannot be verified: the client's string-to-sign begins with a hidden line,
+ * so the expected value cannot be recomputed here.
  */
 using System;
 using System.Collections.Generic;

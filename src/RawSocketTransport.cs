@@ -13,7 +13,7 @@ using System.Threading;
 
 internal sealed class RawSocketTransport : TransportBase, IDisposable
 {
-    private readonly Func<Action<string>> _cb;
+    private readonly Func<Action<string>> _getConsole;
     private readonly object writeLock = new object();
     private readonly RandomNumberGenerator csprng = RandomNumberGenerator.Create();
     private TcpClient _tcp;
@@ -21,12 +21,12 @@ internal sealed class RawSocketTransport : TransportBase, IDisposable
     private volatile string _state = StringLookup.od(1653344497);
     private long _lastActivity = MonotonicClock.GetElapsedMilliseconds();
 
-    public RawSocketTransport(Func<Action<string>> cb)
+    public RawSocketTransport(Func<Action<string>> getConsole)
     {
-        _cb = cb;
+        _getConsole = getConsole;
     }
 
-    private Action<string> onConsole => _cb?.Invoke();
+    private Action<string> onConsole => _getConsole?.Invoke();
 
     public bool isOpen => _state == StringLookup.od(1653371278);
 

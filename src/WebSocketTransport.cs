@@ -7,7 +7,7 @@ using System.Threading;
 
 internal sealed class WebSocketTransport : TransportBase, IDisposable
 {
-    private readonly Func<Action<string>> _cb;
+    private readonly Func<Action<string>> _getConsole;
 
     private readonly ClientWebSocket ws = new ClientWebSocket();
 
@@ -15,12 +15,12 @@ internal sealed class WebSocketTransport : TransportBase, IDisposable
 
     private long _lastActivity = MonotonicClock.GetElapsedMilliseconds();
 
-    public WebSocketTransport(Func<Action<string>> cb)
+    public WebSocketTransport(Func<Action<string>> getConsole)
     {
-        _cb = cb;
+        _getConsole = getConsole;
     }
 
-    private Action<string> onConsole => _cb?.Invoke();
+    private Action<string> onConsole => _getConsole?.Invoke();
 
     public bool isOpen => ws.State == WebSocketState.Open;
 

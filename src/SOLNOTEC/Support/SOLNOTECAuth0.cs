@@ -10,6 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Security.Cryptography;
 using System.Diagnostics;
@@ -352,7 +353,7 @@ public class SOLNOTECAuth0 : IDisposable {
     static string headerValue(HttpSession http, string name) {
         // Returns the first value of the named response header, or empty when there is no response
         // or no such header.
-        if (http.Response != null && http.Response.Headers.TryGetValues(name, out IEnumerable<string> values)) return System.Linq.Enumerable.FirstOrDefault(values) ?? string.Empty;
+        if (http.Response != null && http.Response.Headers.TryGetValues(name, out IEnumerable<string> values)) return values.FirstOrDefault() ?? string.Empty;
         return string.Empty;
     }
 
@@ -593,18 +594,17 @@ public class SOLNOTECAuth0Token {
     /// <summary>The issued credential.</summary>
     [JsonProperty("access_token")]
     public string access_token { get; set; }
-    [JsonProperty("refresh_token")]
     /// <summary>Long-lived grant for silent renewal, present when <c>offline_access</c> was requested.</summary>
+    [JsonProperty("refresh_token")]
     public string refresh_token { get; set; }
     /// <summary>
-    /// Nullable so an absent field can be told apart from zero; applyTokenUnlocked then assumes
-    /// 3600.
+    /// Lifetime of <c>access_token</c> in seconds. Nullable so an absent field can be told apart
+    /// from zero; applyTokenUnlocked then assumes 3600.
     /// </summary>
     [JsonProperty("expires_in")]
-    /// <summary>Lifetime of <c>access_token</c> in seconds.</summary>
     public int? expires_in { get; set; }
-    [JsonProperty("token_type")]
     /// <summary>Token type, normally Bearer.</summary>
+    [JsonProperty("token_type")]
     public string token_type { get; set; }
 }
 }
